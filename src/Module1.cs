@@ -1,6 +1,7 @@
 using EPassportAPI;
 using std;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -8,332 +9,337 @@ using System.Security;
 
 internal partial class Module1 {
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "free", SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe void delete(void* p0);
 
-    [DllImport("", CallingConvention  = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+    [DllImport("kernel32", CallingConvention  = CallingConvention.StdCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int WideCharToMultiByte(uint p0, uint p1, char* p2, int p3, sbyte* p4, int p5, sbyte* p6, int* p7);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIRemoveRevocationList(RevocationListHandle* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     public static extern unsafe int ePassportAPIGetRevocationList(int p0, RevocationListHandle** p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIGetRevocationListCount(int* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIAddRevocationList(EPassportAPIDataBuffer* p0, RevocationListHandle** p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     public static extern unsafe int ePassportAPIGetX509CertificateInfo(EPassportAPIDataBuffer* p0, EPassportAPIX509CertificateInfo** p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIGetCVCertificateInfo(EPassportAPIDataBuffer* p0, EPassportAPICVCertificateInfo** p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIRemoveCertificate(CertificateHandle* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIGetX509Certificate(CertificateHandle* p0, int p1, CertificateHandle** p2);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIGetX509CertificateCount(CertificateHandle* p0, int* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIAddX509Certificate(EPassportAPIDataBuffer* p0, CertificateHandle** p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIGetCVCertificate(CertificateHandle* p0, int p1, CertificateHandle** p2);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIGetCVCertificateCount(CertificateHandle* p0, int* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIAddCVCertificate(EPassportAPIDataBuffer* p0, CertificateHandle** p1);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPISaveCertificateDatabase(sbyte* p0);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPILoadCertificateDatabase(sbyte* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIGetRawRevocationList(RevocationListHandle* p0, EPassportAPIDataBuffer** p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPISetCVCertificateKey(CertificateHandle* p0, EPassportAPIDataBuffer* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIGetPrivateKey(CertificateHandle* p0, EPassportAPIDataBuffer** p1);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIFree(void* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIGetRawCertificate(CertificateHandle* p0, EPassportAPIDataBuffer** p1);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     public static extern unsafe int ePassportAPIConvertImage(EPassportAPIImageFormat p0, EPassportAPIDataBuffer* p1, EPassportAPIImageFormat p2, EPassportAPIDataBuffer** p3);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIGetIDLOptionalIssuingAuthorityDetails(EPassportAPIDataBuffer* p0, EPassportAPIIDLOptionalIssuingAuthorityDetails** p1);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIGetIDLOptionalLicenseHolderDetails(EPassportAPIDataBuffer* p0, EPassportAPIIDLOptionalLicenseHolderDetails** p1);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIGetIDLMandatoryTextElements(EPassportAPIDataBuffer* p0, EPassportAPIIDLMandatoryTextElements** p1);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     public static extern unsafe int ePassportAPIGetAdditionalDocumentDetails(EPassportAPIDataBuffer* p0, EPassportAPIAdditionalDocumentDetails** p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     public static extern unsafe int ePassportAPIGetAdditionalPersonalDetails(EPassportAPIDataBuffer* p0, EPassportAPIAdditionalPersonalDetails** p1);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIGetIDLImages(EPassportAPIDataBuffer* p0, EPassportAPIBiometricImageVector** p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIGetImages(EPassportAPIDataBuffer* p0, EPassportAPIBiometricImageVector** p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIGetMRZ(EPassportAPIDataBuffer* p0, sbyte** p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     public static extern unsafe int ePassportAPIGetPassports(sbyte* p0, EPassportAPIReaderOptions* p1, EPassportAPIStringVector** p2);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIGetPassportReaders(EPassportAPIStringVector** p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIUnregisterCustomReader(sbyte* p0);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIRegisterCustomReader(sbyte* p0, EPassportAPICustomReaderInterface* p1);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int ePassportAPIClearPassiveAuthenticationInterface();
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int ePassportAPIInitPassiveAuthenticationLocalStorage();
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIInitPassiveAuthenticationTCCInterface(EPassportAPIWebserviceConfiguration* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int ePassportAPIClearTerminalAuthenticationInterface();
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern int ePassportAPIInitTerminalAuthenticationLocalStorage();
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIInitTerminalAuthenticationTCCInterface(EPassportAPIWebserviceConfiguration* p0);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIInitTerminalAuthenticationCallbackInterfaceEx(EPassportAPITerminalAuthenticationInterface* p0, uint p1);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int ePassportAPIFrameworkDestroy();
 
-    [DllImport("", CallingConvention  = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int ePassportAPIFrameworkInit(uint p0, IntPtr p1, void* p2);
+
+    [DllImport("kernel32", CallingConvention  = CallingConvention.StdCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int MultiByteToWideChar(uint p0, uint p1, sbyte* p2, int p3, char* p4, int p5);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe uint strlen(sbyte* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIFreePassport(PassportHandle* p0, EPassportAPIDisconnectMode p1);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIGetDocumentSignerCertificate(PassportHandle* p0, EPassportAPIFileType p1, EPassportAPIDataBuffer** p2, EPassportAPIDataBuffer** p3);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPICheckDatagroupHash(PassportHandle* p0, int p1, EPassportAPICheckResult* p2);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPICheckFileSignatureWithCSCACertificates(PassportHandle* p0, EPassportAPIFileType p1, EPassportAPIDataBufferArray* p2, EPassportAPISignatureValidationResult* p3);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPICheckFileSignature(PassportHandle* p0, EPassportAPIFileType p1, [MarshalAs(UnmanagedType.U1)] bool p2, EPassportAPISignatureValidationResult* p3);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIGetDatagroup(PassportHandle* p0, int p1, EPassportAPIDataBuffer** p2);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     public static extern unsafe int ePassportAPIGetDatagroups(PassportHandle* p0, EPassportAPIFileType p1, uint* p2);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     public static extern unsafe int ePassportAPIGetFile(PassportHandle* p0, EPassportAPIFileType p1, EPassportAPIDataBuffer** p2);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIPerformTerminalAuthentication2(PassportHandle* p0, uint p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIPerformChipAuthentication(PassportHandle* p0);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIPerformActiveAuthentication(PassportHandle* p0);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIGetPassportInfo(PassportHandle* p0, EPassportAPIPassportInfo** p1);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int ePassportAPIPerformBap(PassportHandle* p0, sbyte* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     public static extern unsafe int ePassportAPIPerformPace(PassportHandle* p0, EPassportAPISecretType p1, sbyte* p2);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int ePassportAPIPerformBac(PassportHandle* p0, sbyte* p1);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     public static extern unsafe int ePassportAPIInitPassport(sbyte* p0, EPassportAPIReaderOptions* p1, PassportHandle** p2);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* malloc(uint p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     public static extern unsafe sbyte* ePassportAPIGetLastError();
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int _gmtime64_s(tm* p0, long* p1);
 
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void free(void* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe void* memcpy(void* p0, void* p1, uint p2);
 
@@ -1372,7 +1378,7 @@ internal partial class Module1 {
         else
         {
             bytes = new byte[*(int*)source];
-            nint data = new IntPtr(*(int*)((nint)source + 4));
+            nint data = *(nint*)((nint)source + 4);
             Marshal.Copy(data, bytes, 0, *(int*)source);
             result = bytes;
         }
@@ -1508,5 +1514,270 @@ internal partial class Module1 {
         GCHandle handle = (GCHandle)pointer;
         result = (TerminalAuthenticationCallback)handle.Target;
         return result;
+    }
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal unsafe delegate void NativeLoggingFunction(void* arg, sbyte* message);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal unsafe delegate int NativeCustomReaderFunction(void* userptr);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal unsafe delegate int NativeTransmitFunction(void* userptr, EPassportAPIDataBuffer* request, EPassportAPIDataBuffer** response);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal unsafe delegate int NativeReleaseDataBufferFunction(void* userptr, EPassportAPIDataBuffer* data);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal unsafe delegate int NativeReleaseDataBufferArrayFunction(void* userptr, EPassportAPIDataBufferArray* data);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal unsafe delegate int NativeCertificateChainFunction(void* userptr, EPassportAPIDataBufferArray* authorityReferences, EPassportAPIDataBufferArray** chain, int* selected);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal unsafe delegate int NativeSignChallengeFunction(void* userptr, EPassportAPIDataBuffer* holderReference, EPassportAPIDataBuffer* challenge, EPassportAPIDataBuffer** signature);
+
+    /// <summary>
+    /// The delegates behind the function pointers handed to native code. Held in static fields,
+    /// they live as long as the library may call them.
+    /// </summary>
+    internal static readonly unsafe NativeLoggingFunction LoggingEntry = InvokeLoggingCallback;
+    internal static readonly unsafe NativeCustomReaderFunction ConnectEntry = ConnectCustomReader;
+    internal static readonly unsafe NativeCustomReaderFunction DisconnectEntry = DisconnectCustomReader;
+    internal static readonly unsafe NativeCustomReaderFunction ResetEntry = ResetCustomReader;
+    internal static readonly unsafe NativeTransmitFunction TransmitEntry = TransmitToCustomReader;
+    internal static readonly unsafe NativeReleaseDataBufferFunction ReleaseResponseEntry = ReleaseCustomReaderResponse;
+    internal static readonly unsafe NativeCertificateChainFunction CertificateChainEntry = GetCertificateChainCallback;
+    internal static readonly unsafe NativeReleaseDataBufferArrayFunction ReleaseDataBufferArrayEntry = ReleaseDataBufferArrayCallback;
+    internal static readonly unsafe NativeSignChallengeFunction SignChallengeEntry = SignChallengeCallback;
+    internal static readonly unsafe NativeReleaseDataBufferFunction ReleaseDataBufferEntry = ReleaseDataBufferCallback;
+
+    /// <summary>
+    /// Sends the request to the reader and keeps a malloc'd copy of the reply in the handler's
+    /// StringBuffer, freeing the previous one, until ReleaseCustomReaderResponse. Same
+    /// error-to-code contract as ConnectCustomReader.
+    /// </summary>
+    internal static unsafe int sq(CustomReaderHandler* handler, EPassportAPIDataBuffer* request, EPassportAPIDataBuffer** reply)
+    {
+        int result;
+        CustomReaderInterface readerInterface;
+        EPassportAPIException error = null;
+        try
+        {
+            readerInterface = GetCustomReaderInterface((CustomReaderInterfaceHolder*)handler);
+            byte[] response = readerInterface.SendAPDU(ReadDataBufferBytes(request));
+            tc(&handler->Reply);
+            handler->Reply.Data = (byte*)malloc((uint)response.Length);
+            handler->Reply.Length = (uint)response.Length;
+            Marshal.Copy(response, 0, (IntPtr)handler->Reply.Data, response.Length);
+            *reply = (EPassportAPIDataBuffer*)&handler->Reply;
+            result = 0;
+        }
+        catch (EPassportAPIException ex)
+        {
+            error = ex;
+            result = ConvertFromErrorCode(error.Error);
+        }
+        catch (Exception)
+        {
+            result = 1;
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Frees the held reply and zeroes the buffer, so that a second call frees nothing.
+    /// </summary>
+    internal static unsafe void tc(StringBuffer* buffer)
+    {
+        free((void*)buffer->Data);
+        buffer->Data = null;
+        buffer->Length = 0u;
+    }
+
+    /// <summary>
+    /// Frees the reader's GCHandle and its last reply.
+    /// </summary>
+    internal static unsafe void ve(CustomReaderHandler* handler)
+    {
+        FreeCustomReaderInterface((CustomReaderInterfaceHolder*)handler);
+        tc(&handler->Reply);
+    }
+
+    /// <summary>
+    /// Creates the reader list with an empty name-to-handler dictionary in its slot.
+    /// DeleteCustomReaderList frees both.
+    /// </summary>
+    internal static unsafe CustomReaderList* CreateCustomReaderList()
+    {
+        CustomReaderList* result = (CustomReaderList*)malloc((uint)sizeof(CustomReaderList));
+        IntPtr handle = (IntPtr)GCHandle.Alloc(new Dictionary<string, nint>());
+        *(int*)result = handle.ToInt32();
+        return result;
+    }
+
+    internal static unsafe Dictionary<string, nint> GetCustomReaderMap(CustomReaderMap* map)
+    {
+        Dictionary<string, nint> result;
+        nint pointer = new IntPtr(*(int*)map);
+        GCHandle handle = (GCHandle)pointer;
+        result = (Dictionary<string, nint>)handle.Target;
+        return result;
+    }
+
+    /// <summary>
+    /// Deletes every handler in the list, then frees the list's GCHandle and zeroes the slot.
+    /// </summary>
+    internal static unsafe void vs(CustomReaderMap* map)
+    {
+        foreach (nint handler in GetCustomReaderMap(map).Values)
+        {
+            DeleteCustomReaderHandler((CustomReaderHandler*)handler, 1u);
+        }
+        nint pointer = new IntPtr(*(int*)map);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Free();
+        *(int*)map = 0;
+    }
+
+    /// <summary>
+    /// Converts _count bytes of a native string through a wide buffer sized by
+    /// GetWideCharBufferSize.
+    /// </summary>
+    internal static unsafe string us(sbyte* _str, uint _count)
+    {
+        string result;
+        uint size = GetWideCharBufferSize(_str, _count);
+        char[] buffer = new char[size];
+        fixed (char* dest = buffer)
+        {
+            ConvertMultiByteToWide(dest, size, _str, _count);
+            result = new string(dest);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Copies bytes into one malloc block, the buffer header followed by the data, so that
+    /// ReleaseDataBufferCallback frees it with a single free.
+    /// </summary>
+    internal static unsafe EPassportAPIDataBuffer* AllocateDataBuffer(byte[] bytes)
+    {
+        EPassportAPIDataBuffer* result = (EPassportAPIDataBuffer*)malloc((uint)(sizeof(EPassportAPIDataBuffer) + bytes.Length));
+        result->Length = (uint)bytes.Length;
+        result->Data = (byte*)(result + 1);
+        Marshal.Copy(bytes, 0, (IntPtr)result->Data, bytes.Length);
+        return result;
+    }
+
+    /// <summary>
+    /// Frees each buffer of the array, then the array block, which holds the item pointers after
+    /// its header as GetCertificateChainCallback builds it.
+    /// </summary>
+    internal static unsafe void ack(EPassportAPIDataBufferArray* array)
+    {
+        for (uint i = 0u; i < array->Count; i++)
+        {
+            FreeDataBuffer(array->Items[i]);
+        }
+        free((void*)array);
+    }
+
+    /// <summary>
+    /// Native entry point that asks the terminal authentication callback for a certificate chain
+    /// for the chip's certificate authority references. Same error-to-code contract as
+    /// ConnectCustomReader.
+    /// </summary>
+    internal static unsafe int GetCertificateChainCallback(void* userptr, EPassportAPIDataBufferArray* authorityReferences, EPassportAPIDataBufferArray** chain, int* selected)
+    {
+        int result;
+        TerminalAuthenticationCallback callback;
+        EPassportAPIException error = null;
+        try
+        {
+            callback = GetTerminalAuthenticationCallback((TerminalAuthenticationCallbackHolder*)userptr);
+            byte[][] references = new byte[authorityReferences->Count][];
+            for (int i = 0; i < references.Length; i++)
+            {
+                references[i] = ReadDataBufferBytes(authorityReferences->Items[i]);
+            }
+            byte[][] certificates = callback.GetCertificateChain(references, out int index);
+            EPassportAPIDataBufferArray* array = (EPassportAPIDataBufferArray*)malloc((uint)(sizeof(EPassportAPIDataBufferArray) + certificates.Length * sizeof(EPassportAPIDataBuffer*)));
+            array->Count = (uint)certificates.Length;
+            array->Items = (EPassportAPIDataBuffer**)(array + 1);
+            for (int i = 0; i < certificates.Length; i++)
+            {
+                array->Items[i] = AllocateDataBuffer(certificates[i]);
+            }
+            *chain = array;
+            *selected = index;
+            result = 0;
+        }
+        catch (EPassportAPIException ex)
+        {
+            error = ex;
+            result = ConvertFromErrorCode(error.Error);
+        }
+        catch (Exception)
+        {
+            result = 1;
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Native entry point that asks the terminal authentication callback to sign the chip's
+    /// challenge. Same error-to-code contract as ConnectCustomReader.
+    /// </summary>
+    internal static unsafe int SignChallengeCallback(void* userptr, EPassportAPIDataBuffer* holderReference, EPassportAPIDataBuffer* challenge, EPassportAPIDataBuffer** signature)
+    {
+        int result;
+        TerminalAuthenticationCallback callback;
+        EPassportAPIException error = null;
+        try
+        {
+            callback = GetTerminalAuthenticationCallback((TerminalAuthenticationCallbackHolder*)userptr);
+            *signature = AllocateDataBuffer(callback.SignChallenge(ReadDataBufferBytes(holderReference), ReadDataBufferBytes(challenge)));
+            result = 0;
+        }
+        catch (EPassportAPIException ex)
+        {
+            error = ex;
+            result = ConvertFromErrorCode(error.Error);
+        }
+        catch (Exception)
+        {
+            result = 1;
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Copies the configuration into its native form, the strings as ANSI copies that
+    /// FreeWebserviceConfiguration releases after the call.
+    /// </summary>
+    internal static unsafe EPassportAPIWebserviceConfiguration CreateWebserviceConfiguration(WebserviceConfiguration configuration)
+    {
+        EPassportAPIWebserviceConfiguration result;
+        result.SSLImplementation = ConvertToNativeSSLImplementation(configuration.SSLImplementation);
+        result.OpenSSLSkipHostnameCheck = configuration.OpenSSLSkipHostnameCheck ? 1 : 0;
+        result.ServiceConnectTimeout = configuration.ServiceConnectTimeout;
+        result.Url = (sbyte*)Marshal.StringToHGlobalAnsi(configuration.Url);
+        result.OpenSSLClientKeyFilename = (sbyte*)Marshal.StringToHGlobalAnsi(configuration.OpenSSLClientKeyFilename);
+        result.OpenSSLClientKeyPassword = (sbyte*)Marshal.StringToHGlobalAnsi(configuration.OpenSSLClientKeyPassword);
+        result.OpenSSLServerCertificateFilename = (sbyte*)Marshal.StringToHGlobalAnsi(configuration.OpenSSLServerCertificateFilename);
+        result.WindowsINetAPIClientCertificateSubjectName = (sbyte*)Marshal.StringToHGlobalAnsi(configuration.WindowsINetAPIClientCertificateSubjectName);
+        result.WindowsINetAPIClientCertificateIssuerName = (sbyte*)Marshal.StringToHGlobalAnsi(configuration.WindowsINetAPIClientCertificateIssuerName);
+        return result;
+    }
+
+    internal static unsafe void FreeWebserviceConfiguration(EPassportAPIWebserviceConfiguration* configuration)
+    {
+        Marshal.FreeHGlobal((IntPtr)configuration->Url);
+        Marshal.FreeHGlobal((IntPtr)configuration->OpenSSLClientKeyFilename);
+        Marshal.FreeHGlobal((IntPtr)configuration->OpenSSLClientKeyPassword);
+        Marshal.FreeHGlobal((IntPtr)configuration->OpenSSLServerCertificateFilename);
+        Marshal.FreeHGlobal((IntPtr)configuration->WindowsINetAPIClientCertificateSubjectName);
+        Marshal.FreeHGlobal((IntPtr)configuration->WindowsINetAPIClientCertificateIssuerName);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace EPassportAPI
@@ -452,6 +453,47 @@ namespace EPassportAPI
         Framework m_framework;
 
         /// <summary>
+        /// Adds a DER encoded X.509 certificate to the library's store; the reference can be
+        /// handed to Remove.
+        /// </summary>
+        public unsafe CertificateReference AddX509Certificate(byte[] certificate)
+        {
+            CertificateHandle* handle = null;
+            fixed (byte* data = certificate)
+            {
+                EPassportAPIDataBuffer buffer = new EPassportAPIDataBuffer { Length = (uint)certificate.Length, Data = data };
+                Module1.ThrowOnReturnCode(Module1.ePassportAPIAddX509Certificate(&buffer, &handle));
+            }
+            return new CertificateReference(m_framework, handle);
+        }
+
+        /// <summary>
+        /// Adds a card verifiable certificate; those in the store make the chain of terminal
+        /// authentication under local storage, in the order added.
+        /// </summary>
+        public unsafe CertificateReference AddCVCertificate(byte[] certificate)
+        {
+            CertificateHandle* handle = null;
+            fixed (byte* data = certificate)
+            {
+                EPassportAPIDataBuffer buffer = new EPassportAPIDataBuffer { Length = (uint)certificate.Length, Data = data };
+                Module1.ThrowOnReturnCode(Module1.ePassportAPIAddCVCertificate(&buffer, &handle));
+            }
+            return new CertificateReference(m_framework, handle);
+        }
+
+        public unsafe RevocationListReference AddRevocationList(byte[] revocationList)
+        {
+            RevocationListHandle* handle = null;
+            fixed (byte* data = revocationList)
+            {
+                EPassportAPIDataBuffer buffer = new EPassportAPIDataBuffer { Length = (uint)revocationList.Length, Data = data };
+                Module1.ThrowOnReturnCode(Module1.ePassportAPIAddRevocationList(&buffer, &handle));
+            }
+            return new RevocationListReference(m_framework, handle);
+        }
+
+        /// <summary>
         /// The reference keeps the raw native pointer; removing the entry leaves that pointer
         /// inside the wrapper, so the same reference should not be used again afterwards.
         /// </summary>
@@ -493,6 +535,28 @@ namespace EPassportAPI
         DisconnectMode m_disconnectMode = DisconnectMode.LeaveCard;
         unsafe PassportHandle* m_passport;
         bool m_idl;
+
+        /// <summary>
+        /// Connects to the passport on the named reader, such as one registered with
+        /// Framework.RegisterCustomReader.
+        /// </summary>
+        public unsafe Passport(string reader, ReaderOptions options)
+        {
+            EPassportAPIReaderOptions nativeOptions;
+            nativeOptions.ShareMode = Module1.ConvertToReaderShareMode(options.ShareMode);
+            nativeOptions.UseShortFileIdentifiers = options.UseShortFileIdentifiers ? 1 : 0;
+            PassportHandle* passport = null;
+            IntPtr nativeReader = Marshal.StringToHGlobalAnsi(reader);
+            try
+            {
+                Module1.ThrowOnReturnCode(Module1.ePassportAPIInitPassport((sbyte*)nativeReader, &nativeOptions, &passport));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(nativeReader);
+            }
+            m_passport = passport;
+        }
 
         public DisconnectMode DisconnectMode
         {
@@ -548,6 +612,25 @@ namespace EPassportAPI
         public int[] GetAvailableDatagroups()
         {
             return GetAvailableDatagroups(FileType.Unknwon);
+        }
+
+        /// <summary>
+        /// Bit 1 &lt;&lt; n of the native mask stands for datagroup n; the numbers come back in
+        /// ascending order.
+        /// </summary>
+        public unsafe int[] GetAvailableDatagroups(FileType type)
+        {
+            uint mask = 0;
+            Module1.ThrowOnReturnCode(Module1.ePassportAPIGetDatagroups(m_passport, Module1.ConvertToNativeFileType(type, m_idl), &mask));
+            List<int> datagroups = new List<int>();
+            for (int n = 0; n < 32; n++)
+            {
+                if ((mask & (1u << n)) != 0)
+                {
+                    datagroups.Add(n);
+                }
+            }
+            return datagroups.ToArray();
         }
 
         internal unsafe void Disconnect()
@@ -625,6 +708,74 @@ namespace EPassportAPI
         unsafe TerminalAuthenticationHandler* m_ta_handler;
         bool m_initialized = false;
 
+        const uint EPassportAPIB_USE_CERTIFICATE_DATABASE = 0x00000001;
+
+        /// <summary>
+        /// Starts the native framework. Messages in the categories of flags go to callback; with a
+        /// null callback nothing is logged.
+        /// </summary>
+        public unsafe Framework(LoggingFlags flags, LoggingCallback callback)
+        {
+            m_custom_readers = Module1.CreateCustomReaderList();
+            IntPtr logFunction = IntPtr.Zero;
+            if (callback != null)
+            {
+                m_logger = Module1.InitializeLoggingHandler((LoggingHandler*)Module1.malloc((uint)sizeof(LoggingHandler)), callback);
+                logFunction = Marshal.GetFunctionPointerForDelegate(Module1.LoggingEntry);
+            }
+            Module1.ThrowOnReturnCode(Module1.ePassportAPIFrameworkInit((uint)flags, logFunction, m_logger));
+            m_initialized = true;
+        }
+
+        /// <summary>
+        /// Makes reader available under name, for Passport to open. Native code calls it through a
+        /// handler that stays in the reader list until UnregisterCustomReader or Dispose.
+        /// </summary>
+        public unsafe void RegisterCustomReader(string name, CustomReaderInterface reader)
+        {
+            CustomReaderHandler* handler = (CustomReaderHandler*)Module1.malloc((uint)sizeof(CustomReaderHandler));
+            *handler = default(CustomReaderHandler);
+            Module1.SetCustomReaderInterface((CustomReaderInterfaceHolder*)handler, reader);
+            EPassportAPICustomReaderInterface nativeReader;
+            nativeReader.UserPointer = handler;
+            nativeReader.Connect = Marshal.GetFunctionPointerForDelegate(Module1.ConnectEntry);
+            nativeReader.Disconnect = Marshal.GetFunctionPointerForDelegate(Module1.DisconnectEntry);
+            nativeReader.Reset = Marshal.GetFunctionPointerForDelegate(Module1.ResetEntry);
+            nativeReader.Transmit = Marshal.GetFunctionPointerForDelegate(Module1.TransmitEntry);
+            nativeReader.ReleaseResponse = Marshal.GetFunctionPointerForDelegate(Module1.ReleaseResponseEntry);
+            IntPtr nativeName = Marshal.StringToHGlobalAnsi(name);
+            try
+            {
+                Module1.ThrowOnReturnCode(Module1.ePassportAPIRegisterCustomReader((sbyte*)nativeName, &nativeReader));
+            }
+            catch
+            {
+                Module1.DeleteCustomReaderHandler(handler, 1u);
+                throw;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(nativeName);
+            }
+            Module1.GetCustomReaderMap((CustomReaderMap*)m_custom_readers).Add(name, (nint)handler);
+        }
+
+        public unsafe void UnregisterCustomReader(string name)
+        {
+            IntPtr nativeName = Marshal.StringToHGlobalAnsi(name);
+            try
+            {
+                Module1.ThrowOnReturnCode(Module1.ePassportAPIUnregisterCustomReader((sbyte*)nativeName));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(nativeName);
+            }
+            Dictionary<string, nint> readers = Module1.GetCustomReaderMap((CustomReaderMap*)m_custom_readers);
+            Module1.DeleteCustomReaderHandler((CustomReaderHandler*)readers[name], 1u);
+            readers.Remove(name);
+        }
+
         public void InitTerminalAuthenticationLocalStorage()
         {
             Module1.ThrowOnReturnCode(Module1.ePassportAPIInitTerminalAuthenticationLocalStorage());
@@ -638,6 +789,45 @@ namespace EPassportAPI
             InitTerminalAuthenticationCallbackInterface(cb, false);
         }
 
+        /// <summary>
+        /// The library asks cb for the certificate chain and the signature; with
+        /// useCertificateDatabase the chain comes from the certificate database instead. The
+        /// handler is created once, and later calls only change its target.
+        /// </summary>
+        public unsafe void InitTerminalAuthenticationCallbackInterface(TerminalAuthenticationCallback cb, bool useCertificateDatabase)
+        {
+            uint flags = 0;
+
+            if (useCertificateDatabase)
+                flags |= EPassportAPIB_USE_CERTIFICATE_DATABASE;
+
+            if (m_ta_handler == null)
+            {
+                m_ta_handler = Module1.InitializeTerminalAuthenticationHandler((TerminalAuthenticationHandler*)Module1.malloc((uint)sizeof(TerminalAuthenticationHandler)));
+            }
+            Module1.SetTerminalAuthenticationCallback(m_ta_handler, cb);
+            EPassportAPITerminalAuthenticationInterface nativeInterface;
+            nativeInterface.UserPointer = m_ta_handler;
+            nativeInterface.GetCertificateChain = Marshal.GetFunctionPointerForDelegate(Module1.CertificateChainEntry);
+            nativeInterface.ReleaseDataBufferArray = Marshal.GetFunctionPointerForDelegate(Module1.ReleaseDataBufferArrayEntry);
+            nativeInterface.SignChallenge = Marshal.GetFunctionPointerForDelegate(Module1.SignChallengeEntry);
+            nativeInterface.ReleaseDataBuffer = Marshal.GetFunctionPointerForDelegate(Module1.ReleaseDataBufferEntry);
+            Module1.ThrowOnReturnCode(Module1.ePassportAPIInitTerminalAuthenticationCallbackInterfaceEx(&nativeInterface, flags));
+        }
+
+        public unsafe void InitTerminalAuthenticationTCCInterface(WebserviceConfiguration configuration)
+        {
+            EPassportAPIWebserviceConfiguration nativeConfiguration = Module1.CreateWebserviceConfiguration(configuration);
+            try
+            {
+                Module1.ThrowOnReturnCode(Module1.ePassportAPIInitTerminalAuthenticationTCCInterface(&nativeConfiguration));
+            }
+            finally
+            {
+                Module1.FreeWebserviceConfiguration(&nativeConfiguration);
+            }
+        }
+
         public void ClearTerminalAuthenticationInterface()
         {
             Module1.ThrowOnReturnCode(Module1.ePassportAPIClearTerminalAuthenticationInterface());
@@ -646,6 +836,19 @@ namespace EPassportAPI
         public void InitPassiveAuthenticationLocalStorage()
         {
             Module1.ThrowOnReturnCode(Module1.ePassportAPIInitPassiveAuthenticationLocalStorage());
+        }
+
+        public unsafe void InitPassiveAuthenticationTCCInterface(WebserviceConfiguration configuration)
+        {
+            EPassportAPIWebserviceConfiguration nativeConfiguration = Module1.CreateWebserviceConfiguration(configuration);
+            try
+            {
+                Module1.ThrowOnReturnCode(Module1.ePassportAPIInitPassiveAuthenticationTCCInterface(&nativeConfiguration));
+            }
+            finally
+            {
+                Module1.FreeWebserviceConfiguration(&nativeConfiguration);
+            }
         }
 
         public void ClearPassiveAuthenticationInterface()
@@ -682,6 +885,34 @@ namespace EPassportAPI
         {
             Dispose(true);
             GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Stops the native framework first, so that it calls none of the handlers deleted after
+        /// it. Each pointer is cleared, so a second call releases nothing twice.
+        /// </summary>
+        private unsafe void ReleaseResources()
+        {
+            if (m_initialized)
+            {
+                Module1.ePassportAPIFrameworkDestroy();
+                m_initialized = false;
+            }
+            if (m_logger != null)
+            {
+                Module1.DeleteLoggingHandler(m_logger, 1u);
+                m_logger = null;
+            }
+            if (m_custom_readers != null)
+            {
+                Module1.DeleteCustomReaderList(m_custom_readers, 1u);
+                m_custom_readers = null;
+            }
+            if (m_ta_handler != null)
+            {
+                Module1.DeleteTerminalAuthenticationHandler(m_ta_handler, 1u);
+                m_ta_handler = null;
+            }
         }
 
         /// <summary>
