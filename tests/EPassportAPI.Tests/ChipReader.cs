@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Xunit;
 
 namespace EPassportAPI.Tests
 {
@@ -99,6 +100,17 @@ namespace EPassportAPI.Tests
         public static byte[] CVCertificate(string authority, string holder)
         {
             return Tlv(0x7F21, Tlv(0x7F4E, Tlv(0x5F29, new byte[] { 0 }), Tlv(0x42, Encoding.ASCII.GetBytes(authority)), Tlv(0x5F20, Encoding.ASCII.GetBytes(holder))), Tlv(0x5F37, new byte[] { 0xAB, 0xCD }));
+        }
+    }
+
+    internal static class Expect
+    {
+        /// <summary>
+        /// The code of the EPassportAPIException that action throws.
+        /// </summary>
+        public static ErrorCode ErrorOf(Action action)
+        {
+            return Assert.Throws<EPassportAPIException>(action).Error;
         }
     }
 }
