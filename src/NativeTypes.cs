@@ -183,39 +183,38 @@ internal struct tm
 /// Holders and handlers begin with a 32-bit GCHandle slot, which the Module1 functions read and
 /// write through casts.
 /// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct LoggingCallbackHolder
 {
-    public int Slot;
 }
 
+[StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct CustomReaderInterfaceHolder
 {
-    public int Slot;
 }
 
+[StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct TerminalAuthenticationCallbackHolder
 {
-    public int Slot;
 }
 
+[StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct LoggingHandler
 {
-    public int Slot;
 }
 
+[StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct TerminalAuthenticationHandler
 {
-    public int Slot;
 }
 
 /// <summary>
-/// The reader's last reply is kept at byte 12, where ReleaseCustomReaderResponse looks for it.
+/// Begins with the reader's GCHandle slot; the reader's last reply is kept at byte 12, where
+/// ReleaseCustomReaderResponse looks for it.
 /// </summary>
 [StructLayout(LayoutKind.Explicit)]
 internal struct CustomReaderHandler
 {
-    [FieldOffset(0)]
-    public int Slot;
     [FieldOffset(12)]
     public StringBuffer Reply;
 }
@@ -223,28 +222,28 @@ internal struct CustomReaderHandler
 /// <summary>
 /// Owners of one handler, holding its address in a 32-bit slot.
 /// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct LoggingHandlerPointer
 {
-    public int Slot;
 }
 
+[StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct CustomReaderHandlerPointer
 {
-    public int Slot;
 }
 
 /// <summary>
 /// The slot holds a GCHandle to the managed dictionary from reader name to CustomReaderHandler.
 /// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct CustomReaderMap
 {
-    public int Slot;
 }
 
 namespace std
 {
+    [StructLayout(LayoutKind.Sequential, Size = 4)]
     internal struct CustomReaderList
     {
-        public int Slot;
     }
 }

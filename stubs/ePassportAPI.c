@@ -587,6 +587,15 @@ int ePassportAPIPerformTerminalAuthentication2(void *handle, unsigned int flags)
     return code;
 }
 
+/* Replaces a TA or PA setting with a plain one (local storage or none) and logs what it now is. */
+static int set_kind(struct setting *s, const char *fn, int kind, const char *what)
+{
+    clear_setting(s);
+    s->kind = kind;
+    log_message(LOG_CONFIG, "%s: %s", fn, what);
+    return 0;
+}
+
 static int set_tcc(struct setting *s, const char *fn, EPassportAPIWebserviceConfiguration *config)
 {
     if (!config || !config->url || !*config->url)
@@ -601,10 +610,7 @@ static int set_tcc(struct setting *s, const char *fn, EPassportAPIWebserviceConf
 int ePassportAPIInitTerminalAuthenticationLocalStorage(void)
 {
     REQUIRE_INIT();
-    clear_setting(&ta);
-    ta.kind = SETTING_LOCAL;
-    log_message(LOG_CONFIG, "%s: terminal authentication uses local storage", __func__);
-    return 0;
+    return set_kind(&ta, __func__, SETTING_LOCAL, "terminal authentication uses local storage");
 }
 
 int ePassportAPIInitTerminalAuthenticationCallbackInterfaceEx(EPassportAPITerminalAuthenticationInterface *iface, unsigned int flags)
@@ -629,18 +635,13 @@ int ePassportAPIInitTerminalAuthenticationTCCInterface(EPassportAPIWebserviceCon
 int ePassportAPIClearTerminalAuthenticationInterface(void)
 {
     REQUIRE_INIT();
-    clear_setting(&ta);
-    log_message(LOG_CONFIG, "%s: terminal authentication interface cleared", __func__);
-    return 0;
+    return set_kind(&ta, __func__, SETTING_NONE, "terminal authentication interface cleared");
 }
 
 int ePassportAPIInitPassiveAuthenticationLocalStorage(void)
 {
     REQUIRE_INIT();
-    clear_setting(&pa);
-    pa.kind = SETTING_LOCAL;
-    log_message(LOG_CONFIG, "%s: passive authentication uses local storage", __func__);
-    return 0;
+    return set_kind(&pa, __func__, SETTING_LOCAL, "passive authentication uses local storage");
 }
 
 int ePassportAPIInitPassiveAuthenticationTCCInterface(EPassportAPIWebserviceConfiguration *config)
@@ -652,9 +653,7 @@ int ePassportAPIInitPassiveAuthenticationTCCInterface(EPassportAPIWebserviceConf
 int ePassportAPIClearPassiveAuthenticationInterface(void)
 {
     REQUIRE_INIT();
-    clear_setting(&pa);
-    log_message(LOG_CONFIG, "%s: passive authentication interface cleared", __func__);
-    return 0;
+    return set_kind(&pa, __func__, SETTING_NONE, "passive authentication interface cleared");
 }
 
 static int add_entry(const char *fn, int kind, EPassportAPIDataBuffer *bytes, void **handle)
