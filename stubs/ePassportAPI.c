@@ -418,58 +418,46 @@ int ePassportAPIGetDatagroups(void *handle, int fileType, unsigned int *mask)
     return read_datagroups(p, __func__, mask);
 }
 
-int ePassportAPIPerformActiveAuthentication(void *handle)
+/* Active or chip authentication: needs datagroup dg in EF.COM, fills data from offset from with
+   fresh random bytes, sends it after header and succeeds on 9000 (and a reply, when le asks). */
+static int authenticate(void *handle, const char *fn, const char *what, unsigned int dg, const unsigned char *header, unsigned char *data, unsigned int length, unsigned int from, int le)
 {
-    static const unsigned char header[] = { 0x00, 0x88, 0x00, 0x00 };
     struct passport *p = find_passport(handle);
-    unsigned char challenge[8];
     unsigned int mask;
     response r;
     int code;
-    REQUIRE_INIT();
     if (!p)
-        return fail(6, "%s: unknown passport handle", __func__);
-    log_message(LOG_OPERATIONS, "%s: reader '%s'", __func__, p->reader);
-    if ((code = read_datagroups(p, __func__, &mask)))
+        return fail(6, "%s: unknown passport handle", fn);
+    log_message(LOG_OPERATIONS, "%s: reader '%s'", fn, p->reader);
+    if ((code = read_datagroups(p, fn, &mask)))
         return code;
-    if (!(mask & (1u << 15)))
-        return fail(2, "%s: the passport has no DG15, active authentication is not supported", __func__);
-    getrandom(challenge, sizeof challenge, 0);
-    if ((code = transmit_data(p, __func__, header, challenge, sizeof challenge, 1, &r)))
+    if (!(mask & (1u << dg)))
+        return fail(2, "%s: the passport has no DG%u, %s authentication is not supported", fn, dg, what);
+    getrandom(data + from, length - from, 0);
+    if ((code = transmit_data(p, fn, header, data, length, le, &r)))
         return code;
-    if (r.sw != 0x9000 || r.length == 0) {
-        log_message(LOG_AUTHENTICATION, "%s: active authentication failed", __func__);
-        return fail(26, "%s: INTERNAL AUTHENTICATE gave status %04X", __func__, r.sw);
+    if (r.sw != 0x9000 || (le && r.length == 0)) {
+        log_message(LOG_AUTHENTICATION, "%s: %s authentication failed", fn, what);
+        return fail(26, "%s: the chip refused %s authentication with status %04X", fn, what, r.sw);
     }
-    log_message(LOG_AUTHENTICATION, "%s: active authentication succeeded", __func__);
+    log_message(LOG_AUTHENTICATION, "%s: %s authentication succeeded", fn, what);
     return 0;
+}
+
+int ePassportAPIPerformActiveAuthentication(void *handle)
+{
+    static const unsigned char internal_authenticate[] = { 0x00, 0x88, 0x00, 0x00 };
+    unsigned char challenge[8];
+    REQUIRE_INIT();
+    return authenticate(handle, __func__, "active", 15, internal_authenticate, challenge, sizeof challenge, 0, 1);
 }
 
 int ePassportAPIPerformChipAuthentication(void *handle)
 {
-    static const unsigned char header[] = { 0x00, 0x22, 0x41, 0xA6 };
-    struct passport *p = find_passport(handle);
-    unsigned char data[34] = { 0x91, 32 };
-    unsigned int mask;
-    response r;
-    int code;
+    static const unsigned char mse_set_kat[] = { 0x00, 0x22, 0x41, 0xA6 };
+    unsigned char ephemeral_key[34] = { 0x91, 32 };
     REQUIRE_INIT();
-    if (!p)
-        return fail(6, "%s: unknown passport handle", __func__);
-    log_message(LOG_OPERATIONS, "%s: reader '%s'", __func__, p->reader);
-    if ((code = read_datagroups(p, __func__, &mask)))
-        return code;
-    if (!(mask & (1u << 14)))
-        return fail(2, "%s: the passport has no DG14, chip authentication is not supported", __func__);
-    getrandom(data + 2, 32, 0);
-    if ((code = transmit_data(p, __func__, header, data, sizeof data, 0, &r)))
-        return code;
-    if (r.sw != 0x9000) {
-        log_message(LOG_AUTHENTICATION, "%s: chip authentication failed", __func__);
-        return fail(26, "%s: MSE:SET KAT gave status %04X", __func__, r.sw);
-    }
-    log_message(LOG_AUTHENTICATION, "%s: chip authentication succeeded", __func__);
-    return 0;
+    return authenticate(handle, __func__, "chip", 14, mse_set_kat, ephemeral_key, sizeof ephemeral_key, 2, 0);
 }
 
 /* The chain from the stored CV certificates, in the order added; freed by free_chain. */
