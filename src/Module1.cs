@@ -704,13 +704,13 @@ internal partial class Module1 {
     }
 
     /// <summary>
-    /// The owner holds a single 32-bit pointer. Setting it does not delete any previous handler, so
+    /// The owner holds a single pointer. Setting it does not delete any previous handler, so
     /// the caller must reset or release the old one first.
     /// </summary>
     internal static unsafe LoggingHandlerPointer* SetLoggingHandlerPointer(LoggingHandlerPointer* owner, LoggingHandler* _Ptr)
     {
         LoggingHandlerPointer* result;
-        *(int*)owner = (int)_Ptr;
+        *(nint*)owner = (nint)_Ptr;
         result = owner;
         return result;
     }
@@ -721,7 +721,7 @@ internal partial class Module1 {
     /// </summary>
     internal static unsafe void ResetLoggingHandlerPointer(LoggingHandlerPointer* owner)
     {
-        LoggingHandler* handler = (LoggingHandler*)*(int*)owner;
+        LoggingHandler* handler = (LoggingHandler*)*(nint*)owner;
         void* deleted;
         if (handler != null)
         {
@@ -732,7 +732,7 @@ internal partial class Module1 {
     internal static unsafe LoggingHandler* GetLoggingHandlerPointer(LoggingHandlerPointer* owner)
     {
         LoggingHandler* result;
-        LoggingHandler* handler = (LoggingHandler*)*(int*)owner;
+        LoggingHandler* handler = (LoggingHandler*)*(nint*)owner;
         result = handler;
         return result;
     }
@@ -744,8 +744,8 @@ internal partial class Module1 {
     internal static unsafe LoggingHandler* ReleaseLoggingHandlerPointer(LoggingHandlerPointer* owner)
     {
         LoggingHandler* result;
-        LoggingHandler* handler = (LoggingHandler*)*(int*)owner;
-        *(int*)owner = 0;
+        LoggingHandler* handler = (LoggingHandler*)*(nint*)owner;
+        *(nint*)owner = 0;
         result = handler;
         return result;
     }
@@ -756,7 +756,7 @@ internal partial class Module1 {
     internal static unsafe CustomReaderHandlerPointer* SetCustomReaderPointer(CustomReaderHandlerPointer* owner, CustomReaderHandler* _Ptr)
     {
         CustomReaderHandlerPointer* result;
-        *(int*)owner = (int)_Ptr;
+        *(nint*)owner = (nint)_Ptr;
         result = owner;
         return result;
     }
@@ -766,7 +766,7 @@ internal partial class Module1 {
     /// </summary>
     internal static unsafe void ResetCustomReaderPointer(CustomReaderHandlerPointer* owner)
     {
-        CustomReaderHandler* handler = (CustomReaderHandler*)*(int*)owner;
+        CustomReaderHandler* handler = (CustomReaderHandler*)*(nint*)owner;
         void* deleted;
         if (handler != null)
         {
@@ -777,7 +777,7 @@ internal partial class Module1 {
     internal static unsafe CustomReaderHandler* GetCustomReaderPointer(CustomReaderHandlerPointer* owner)
     {
         CustomReaderHandler* result;
-        CustomReaderHandler* handler = (CustomReaderHandler*)*(int*)owner;
+        CustomReaderHandler* handler = (CustomReaderHandler*)*(nint*)owner;
         result = handler;
         return result;
     }
@@ -788,8 +788,8 @@ internal partial class Module1 {
     internal static unsafe CustomReaderHandler* ReleaseCustomReaderPointer(CustomReaderHandlerPointer* owner)
     {
         CustomReaderHandler* result;
-        CustomReaderHandler* handler = (CustomReaderHandler*)*(int*)owner;
-        *(int*)owner = 0;
+        CustomReaderHandler* handler = (CustomReaderHandler*)*(nint*)owner;
+        *(nint*)owner = 0;
         result = handler;
         return result;
     }

@@ -220,14 +220,14 @@ internal struct CustomReaderHandler
 }
 
 /// <summary>
-/// Owners of one handler, holding its address in a 32-bit slot.
+/// Owners of one handler, holding its address in a pointer-sized slot.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Size = 4)]
+[StructLayout(LayoutKind.Sequential, Size = 8)]
 internal struct LoggingHandlerPointer
 {
 }
 
-[StructLayout(LayoutKind.Sequential, Size = 4)]
+[StructLayout(LayoutKind.Sequential, Size = 8)]
 internal struct CustomReaderHandlerPointer
 {
 }
