@@ -376,7 +376,7 @@ internal partial class Module1 {
     internal static unsafe int TransmitToCustomReader(void* userptr, EPassportAPIDataBuffer* request, EPassportAPIDataBuffer** response)
     {
         int result;
-        result = sq((CustomReaderHandler*)userptr, request, response);
+        result = TransmitToCustomReader((CustomReaderHandler*)userptr, request, response);
         return result;
     }
 
@@ -478,7 +478,7 @@ internal partial class Module1 {
     internal static unsafe int ReleaseCustomReaderResponse(CustomReaderHandler* handler, EPassportAPIDataBuffer* data)
     {
         int result;
-        tc((StringBuffer*)((nint)handler + 12));
+        FreeStringBuffer((StringBuffer*)((nint)handler + 12));
         result = 0;
         return result;
     }
@@ -585,7 +585,7 @@ internal partial class Module1 {
         }
         else
         {
-            result = us(*_from_object, strlen(*_from_object));
+            result = ConvertMultiByteToString(*_from_object, strlen(*_from_object));
         }
         return result;
     }
@@ -621,7 +621,7 @@ internal partial class Module1 {
     internal static unsafe void* DeleteCustomReaderHandler(CustomReaderHandler* handler, uint flags)
     {
         void* result;
-        ve(handler);
+        DestroyCustomReaderHandler(handler);
         if ((flags & 1u) != 0u)
         {
             delete((void*)handler);
@@ -671,7 +671,7 @@ internal partial class Module1 {
 
     internal static unsafe void DestroyCustomReaderList(CustomReaderList* list)
     {
-        vs((CustomReaderMap*)list);
+        DestroyCustomReaderMap((CustomReaderMap*)list);
     }
 
     internal static unsafe void DestroyTerminalAuthenticationHandler(TerminalAuthenticationHandler* handler)
@@ -1471,7 +1471,7 @@ internal partial class Module1 {
     internal static unsafe int ReleaseDataBufferArrayCallback(void* userptr, EPassportAPIDataBufferArray* data)
     {
         int result;
-        ack(data);
+        FreeDataBufferArray(data);
         result = 0;
         return result;
     }
@@ -1557,7 +1557,7 @@ internal partial class Module1 {
     /// StringBuffer, freeing the previous one, until ReleaseCustomReaderResponse. Same
     /// error-to-code contract as ConnectCustomReader.
     /// </summary>
-    internal static unsafe int sq(CustomReaderHandler* handler, EPassportAPIDataBuffer* request, EPassportAPIDataBuffer** reply)
+    internal static unsafe int TransmitToCustomReader(CustomReaderHandler* handler, EPassportAPIDataBuffer* request, EPassportAPIDataBuffer** reply)
     {
         int result;
         CustomReaderInterface readerInterface;
@@ -1566,7 +1566,7 @@ internal partial class Module1 {
         {
             readerInterface = GetCustomReaderInterface((CustomReaderInterfaceHolder*)handler);
             byte[] response = readerInterface.SendAPDU(ReadDataBufferBytes(request));
-            tc(&handler->Reply);
+            FreeStringBuffer(&handler->Reply);
             handler->Reply.Data = (byte*)malloc((uint)response.Length);
             handler->Reply.Length = (uint)response.Length;
             Marshal.Copy(response, 0, (IntPtr)handler->Reply.Data, response.Length);
@@ -1588,7 +1588,7 @@ internal partial class Module1 {
     /// <summary>
     /// Frees the held reply and zeroes the buffer, so that a second call frees nothing.
     /// </summary>
-    internal static unsafe void tc(StringBuffer* buffer)
+    internal static unsafe void FreeStringBuffer(StringBuffer* buffer)
     {
         free((void*)buffer->Data);
         buffer->Data = null;
@@ -1598,10 +1598,10 @@ internal partial class Module1 {
     /// <summary>
     /// Frees the reader's GCHandle and its last reply.
     /// </summary>
-    internal static unsafe void ve(CustomReaderHandler* handler)
+    internal static unsafe void DestroyCustomReaderHandler(CustomReaderHandler* handler)
     {
         FreeCustomReaderInterface((CustomReaderInterfaceHolder*)handler);
-        tc(&handler->Reply);
+        FreeStringBuffer(&handler->Reply);
     }
 
     /// <summary>
@@ -1628,7 +1628,7 @@ internal partial class Module1 {
     /// <summary>
     /// Deletes every handler in the list, then frees the list's GCHandle and zeroes the slot.
     /// </summary>
-    internal static unsafe void vs(CustomReaderMap* map)
+    internal static unsafe void DestroyCustomReaderMap(CustomReaderMap* map)
     {
         foreach (nint handler in GetCustomReaderMap(map).Values)
         {
@@ -1644,7 +1644,7 @@ internal partial class Module1 {
     /// Converts _count bytes of a native string through a wide buffer sized by
     /// GetWideCharBufferSize.
     /// </summary>
-    internal static unsafe string us(sbyte* _str, uint _count)
+    internal static unsafe string ConvertMultiByteToString(sbyte* _str, uint _count)
     {
         string result;
         uint size = GetWideCharBufferSize(_str, _count);
@@ -1674,7 +1674,7 @@ internal partial class Module1 {
     /// Frees each buffer of the array, then the array block, which holds the item pointers after
     /// its header as GetCertificateChainCallback builds it.
     /// </summary>
-    internal static unsafe void ack(EPassportAPIDataBufferArray* array)
+    internal static unsafe void FreeDataBufferArray(EPassportAPIDataBufferArray* array)
     {
         for (uint i = 0u; i < array->Count; i++)
         {
