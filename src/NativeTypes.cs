@@ -180,8 +180,8 @@ internal struct tm
 }
 
 /// <summary>
-/// Holders and handlers begin with a 32-bit GCHandle slot, which the Module1 functions read and
-/// write through casts.
+/// Holders and handlers begin with a 32-bit GCHandle slot, which the NativeMethods functions read
+/// and write through casts.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct LoggingCallbackHolder

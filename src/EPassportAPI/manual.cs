@@ -462,7 +462,7 @@ namespace EPassportAPI
             fixed (byte* data = certificate)
             {
                 EPassportAPIDataBuffer buffer = new EPassportAPIDataBuffer { Length = (uint)certificate.Length, Data = data };
-                Module1.ThrowOnReturnCode(Module1.ePassportAPIAddX509Certificate(&buffer, &handle));
+                NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIAddX509Certificate(&buffer, &handle));
             }
             return new CertificateReference(m_framework, handle);
         }
@@ -477,7 +477,7 @@ namespace EPassportAPI
             fixed (byte* data = certificate)
             {
                 EPassportAPIDataBuffer buffer = new EPassportAPIDataBuffer { Length = (uint)certificate.Length, Data = data };
-                Module1.ThrowOnReturnCode(Module1.ePassportAPIAddCVCertificate(&buffer, &handle));
+                NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIAddCVCertificate(&buffer, &handle));
             }
             return new CertificateReference(m_framework, handle);
         }
@@ -488,7 +488,7 @@ namespace EPassportAPI
             fixed (byte* data = revocationList)
             {
                 EPassportAPIDataBuffer buffer = new EPassportAPIDataBuffer { Length = (uint)revocationList.Length, Data = data };
-                Module1.ThrowOnReturnCode(Module1.ePassportAPIAddRevocationList(&buffer, &handle));
+                NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIAddRevocationList(&buffer, &handle));
             }
             return new RevocationListReference(m_framework, handle);
         }
@@ -499,12 +499,12 @@ namespace EPassportAPI
         /// </summary>
         public unsafe void Remove(RevocationListReference revocationList)
         {
-            Module1.ThrowOnReturnCode(Module1.ePassportAPIRemoveRevocationList(revocationList.GetReference()));
+            NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIRemoveRevocationList(revocationList.GetReference()));
         }
 
         public unsafe void Remove(CertificateReference cert)
         {
-            Module1.ThrowOnReturnCode(Module1.ePassportAPIRemoveCertificate(cert.GetReference()));
+            NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIRemoveCertificate(cert.GetReference()));
         }
 
         internal CertificateDatabase(Framework framework)
@@ -543,13 +543,13 @@ namespace EPassportAPI
         public unsafe Passport(string reader, ReaderOptions options)
         {
             EPassportAPIReaderOptions nativeOptions;
-            nativeOptions.ShareMode = Module1.ConvertToReaderShareMode(options.ShareMode);
+            nativeOptions.ShareMode = NativeMethods.ConvertToReaderShareMode(options.ShareMode);
             nativeOptions.UseShortFileIdentifiers = options.UseShortFileIdentifiers ? 1 : 0;
             PassportHandle* passport = null;
             IntPtr nativeReader = Marshal.StringToHGlobalAnsi(reader);
             try
             {
-                Module1.ThrowOnReturnCode(Module1.ePassportAPIInitPassport((sbyte*)nativeReader, &nativeOptions, &passport));
+                NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIInitPassport((sbyte*)nativeReader, &nativeOptions, &passport));
             }
             finally
             {
@@ -573,12 +573,12 @@ namespace EPassportAPI
 
         public unsafe void PerformActiveAuthentication()
         {
-            Module1.ThrowOnReturnCode(Module1.ePassportAPIPerformActiveAuthentication(m_passport));
+            NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIPerformActiveAuthentication(m_passport));
         }
 
         public unsafe void PerformChipAuthentication()
         {
-            Module1.ThrowOnReturnCode(Module1.ePassportAPIPerformChipAuthentication(m_passport));
+            NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIPerformChipAuthentication(m_passport));
         }
 
         /// <summary>
@@ -595,7 +595,7 @@ namespace EPassportAPI
             if (useDg1ForIDPICC)
                 flags |= EPassportAPIB_USE_DG1_FOR_IDPICC;
 
-            Module1.ThrowOnReturnCode(Module1.ePassportAPIPerformTerminalAuthentication2(m_passport, flags));
+            NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIPerformTerminalAuthentication2(m_passport, flags));
         }
 
         /// <summary>
@@ -621,7 +621,7 @@ namespace EPassportAPI
         public unsafe int[] GetAvailableDatagroups(FileType type)
         {
             uint mask = 0;
-            Module1.ThrowOnReturnCode(Module1.ePassportAPIGetDatagroups(m_passport, Module1.ConvertToNativeFileType(type, m_idl), &mask));
+            NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIGetDatagroups(m_passport, NativeMethods.ConvertToNativeFileType(type, m_idl), &mask));
             List<int> datagroups = new List<int>();
             for (int n = 0; n < 32; n++)
             {
@@ -641,7 +641,7 @@ namespace EPassportAPI
             {
                 // The disconnect mode is read at this moment, so changing DisconnectMode any time
                 // before disposal decides how the card is left.
-                Module1.ePassportAPIFreePassport(m_passport, GetDisconnectMode());
+                NativeMethods.ePassportAPIFreePassport(m_passport, GetDisconnectMode());
                 m_passport = null;
             }
         }
@@ -716,14 +716,14 @@ namespace EPassportAPI
         /// </summary>
         public unsafe Framework(LoggingFlags flags, LoggingCallback callback)
         {
-            m_custom_readers = Module1.CreateCustomReaderList();
+            m_custom_readers = NativeMethods.CreateCustomReaderList();
             IntPtr logFunction = IntPtr.Zero;
             if (callback != null)
             {
-                m_logger = Module1.InitializeLoggingHandler((LoggingHandler*)Module1.malloc((uint)sizeof(LoggingHandler)), callback);
-                logFunction = Marshal.GetFunctionPointerForDelegate(Module1.LoggingEntry);
+                m_logger = NativeMethods.InitializeLoggingHandler((LoggingHandler*)NativeMethods.malloc((uint)sizeof(LoggingHandler)), callback);
+                logFunction = Marshal.GetFunctionPointerForDelegate(NativeMethods.LoggingEntry);
             }
-            Module1.ThrowOnReturnCode(Module1.ePassportAPIFrameworkInit((uint)flags, logFunction, m_logger));
+            NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIFrameworkInit((uint)flags, logFunction, m_logger));
             m_initialized = true;
         }
 
@@ -733,31 +733,31 @@ namespace EPassportAPI
         /// </summary>
         public unsafe void RegisterCustomReader(string name, CustomReaderInterface reader)
         {
-            CustomReaderHandler* handler = (CustomReaderHandler*)Module1.malloc((uint)sizeof(CustomReaderHandler));
+            CustomReaderHandler* handler = (CustomReaderHandler*)NativeMethods.malloc((uint)sizeof(CustomReaderHandler));
             *handler = default(CustomReaderHandler);
-            Module1.SetCustomReaderInterface((CustomReaderInterfaceHolder*)handler, reader);
+            NativeMethods.SetCustomReaderInterface((CustomReaderInterfaceHolder*)handler, reader);
             EPassportAPICustomReaderInterface nativeReader;
             nativeReader.UserPointer = handler;
-            nativeReader.Connect = Marshal.GetFunctionPointerForDelegate(Module1.ConnectEntry);
-            nativeReader.Disconnect = Marshal.GetFunctionPointerForDelegate(Module1.DisconnectEntry);
-            nativeReader.Reset = Marshal.GetFunctionPointerForDelegate(Module1.ResetEntry);
-            nativeReader.Transmit = Marshal.GetFunctionPointerForDelegate(Module1.TransmitEntry);
-            nativeReader.ReleaseResponse = Marshal.GetFunctionPointerForDelegate(Module1.ReleaseResponseEntry);
+            nativeReader.Connect = Marshal.GetFunctionPointerForDelegate(NativeMethods.ConnectEntry);
+            nativeReader.Disconnect = Marshal.GetFunctionPointerForDelegate(NativeMethods.DisconnectEntry);
+            nativeReader.Reset = Marshal.GetFunctionPointerForDelegate(NativeMethods.ResetEntry);
+            nativeReader.Transmit = Marshal.GetFunctionPointerForDelegate(NativeMethods.TransmitEntry);
+            nativeReader.ReleaseResponse = Marshal.GetFunctionPointerForDelegate(NativeMethods.ReleaseResponseEntry);
             IntPtr nativeName = Marshal.StringToHGlobalAnsi(name);
             try
             {
-                Module1.ThrowOnReturnCode(Module1.ePassportAPIRegisterCustomReader((sbyte*)nativeName, &nativeReader));
+                NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIRegisterCustomReader((sbyte*)nativeName, &nativeReader));
             }
             catch
             {
-                Module1.DeleteCustomReaderHandler(handler, 1u);
+                NativeMethods.DeleteCustomReaderHandler(handler, 1u);
                 throw;
             }
             finally
             {
                 Marshal.FreeHGlobal(nativeName);
             }
-            Module1.GetCustomReaderMap((CustomReaderMap*)m_custom_readers).Add(name, (nint)handler);
+            NativeMethods.GetCustomReaderMap((CustomReaderMap*)m_custom_readers).Add(name, (nint)handler);
         }
 
         public unsafe void UnregisterCustomReader(string name)
@@ -765,20 +765,20 @@ namespace EPassportAPI
             IntPtr nativeName = Marshal.StringToHGlobalAnsi(name);
             try
             {
-                Module1.ThrowOnReturnCode(Module1.ePassportAPIUnregisterCustomReader((sbyte*)nativeName));
+                NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIUnregisterCustomReader((sbyte*)nativeName));
             }
             finally
             {
                 Marshal.FreeHGlobal(nativeName);
             }
-            Dictionary<string, nint> readers = Module1.GetCustomReaderMap((CustomReaderMap*)m_custom_readers);
-            Module1.DeleteCustomReaderHandler((CustomReaderHandler*)readers[name], 1u);
+            Dictionary<string, nint> readers = NativeMethods.GetCustomReaderMap((CustomReaderMap*)m_custom_readers);
+            NativeMethods.DeleteCustomReaderHandler((CustomReaderHandler*)readers[name], 1u);
             readers.Remove(name);
         }
 
         public void InitTerminalAuthenticationLocalStorage()
         {
-            Module1.ThrowOnReturnCode(Module1.ePassportAPIInitTerminalAuthenticationLocalStorage());
+            NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIInitTerminalAuthenticationLocalStorage());
         }
 
         /// <summary>
@@ -803,57 +803,57 @@ namespace EPassportAPI
 
             if (m_ta_handler == null)
             {
-                m_ta_handler = Module1.InitializeTerminalAuthenticationHandler((TerminalAuthenticationHandler*)Module1.malloc((uint)sizeof(TerminalAuthenticationHandler)));
+                m_ta_handler = NativeMethods.InitializeTerminalAuthenticationHandler((TerminalAuthenticationHandler*)NativeMethods.malloc((uint)sizeof(TerminalAuthenticationHandler)));
             }
-            Module1.SetTerminalAuthenticationCallback(m_ta_handler, cb);
+            NativeMethods.SetTerminalAuthenticationCallback(m_ta_handler, cb);
             EPassportAPITerminalAuthenticationInterface nativeInterface;
             nativeInterface.UserPointer = m_ta_handler;
-            nativeInterface.GetCertificateChain = Marshal.GetFunctionPointerForDelegate(Module1.CertificateChainEntry);
-            nativeInterface.ReleaseDataBufferArray = Marshal.GetFunctionPointerForDelegate(Module1.ReleaseDataBufferArrayEntry);
-            nativeInterface.SignChallenge = Marshal.GetFunctionPointerForDelegate(Module1.SignChallengeEntry);
-            nativeInterface.ReleaseDataBuffer = Marshal.GetFunctionPointerForDelegate(Module1.ReleaseDataBufferEntry);
-            Module1.ThrowOnReturnCode(Module1.ePassportAPIInitTerminalAuthenticationCallbackInterfaceEx(&nativeInterface, flags));
+            nativeInterface.GetCertificateChain = Marshal.GetFunctionPointerForDelegate(NativeMethods.CertificateChainEntry);
+            nativeInterface.ReleaseDataBufferArray = Marshal.GetFunctionPointerForDelegate(NativeMethods.ReleaseDataBufferArrayEntry);
+            nativeInterface.SignChallenge = Marshal.GetFunctionPointerForDelegate(NativeMethods.SignChallengeEntry);
+            nativeInterface.ReleaseDataBuffer = Marshal.GetFunctionPointerForDelegate(NativeMethods.ReleaseDataBufferEntry);
+            NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIInitTerminalAuthenticationCallbackInterfaceEx(&nativeInterface, flags));
         }
 
         public unsafe void InitTerminalAuthenticationTCCInterface(WebserviceConfiguration configuration)
         {
-            EPassportAPIWebserviceConfiguration nativeConfiguration = Module1.CreateWebserviceConfiguration(configuration);
+            EPassportAPIWebserviceConfiguration nativeConfiguration = NativeMethods.CreateWebserviceConfiguration(configuration);
             try
             {
-                Module1.ThrowOnReturnCode(Module1.ePassportAPIInitTerminalAuthenticationTCCInterface(&nativeConfiguration));
+                NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIInitTerminalAuthenticationTCCInterface(&nativeConfiguration));
             }
             finally
             {
-                Module1.FreeWebserviceConfiguration(&nativeConfiguration);
+                NativeMethods.FreeWebserviceConfiguration(&nativeConfiguration);
             }
         }
 
         public void ClearTerminalAuthenticationInterface()
         {
-            Module1.ThrowOnReturnCode(Module1.ePassportAPIClearTerminalAuthenticationInterface());
+            NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIClearTerminalAuthenticationInterface());
         }
 
         public void InitPassiveAuthenticationLocalStorage()
         {
-            Module1.ThrowOnReturnCode(Module1.ePassportAPIInitPassiveAuthenticationLocalStorage());
+            NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIInitPassiveAuthenticationLocalStorage());
         }
 
         public unsafe void InitPassiveAuthenticationTCCInterface(WebserviceConfiguration configuration)
         {
-            EPassportAPIWebserviceConfiguration nativeConfiguration = Module1.CreateWebserviceConfiguration(configuration);
+            EPassportAPIWebserviceConfiguration nativeConfiguration = NativeMethods.CreateWebserviceConfiguration(configuration);
             try
             {
-                Module1.ThrowOnReturnCode(Module1.ePassportAPIInitPassiveAuthenticationTCCInterface(&nativeConfiguration));
+                NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIInitPassiveAuthenticationTCCInterface(&nativeConfiguration));
             }
             finally
             {
-                Module1.FreeWebserviceConfiguration(&nativeConfiguration);
+                NativeMethods.FreeWebserviceConfiguration(&nativeConfiguration);
             }
         }
 
         public void ClearPassiveAuthenticationInterface()
         {
-            Module1.ThrowOnReturnCode(Module1.ePassportAPIClearPassiveAuthenticationInterface());
+            NativeMethods.ThrowOnReturnCode(NativeMethods.ePassportAPIClearPassiveAuthenticationInterface());
         }
 
         /// <summary>
@@ -895,22 +895,22 @@ namespace EPassportAPI
         {
             if (m_initialized)
             {
-                Module1.ePassportAPIFrameworkDestroy();
+                NativeMethods.ePassportAPIFrameworkDestroy();
                 m_initialized = false;
             }
             if (m_logger != null)
             {
-                Module1.DeleteLoggingHandler(m_logger, 1u);
+                NativeMethods.DeleteLoggingHandler(m_logger, 1u);
                 m_logger = null;
             }
             if (m_custom_readers != null)
             {
-                Module1.DeleteCustomReaderList(m_custom_readers, 1u);
+                NativeMethods.DeleteCustomReaderList(m_custom_readers, 1u);
                 m_custom_readers = null;
             }
             if (m_ta_handler != null)
             {
-                Module1.DeleteTerminalAuthenticationHandler(m_ta_handler, 1u);
+                NativeMethods.DeleteTerminalAuthenticationHandler(m_ta_handler, 1u);
                 m_ta_handler = null;
             }
         }

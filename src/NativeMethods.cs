@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 
-internal partial class Module1 {
+internal partial class NativeMethods {
     [SuppressUnmanagedCodeSecurity]
     [DllImport("msvcrt", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "free", SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
