@@ -11,7 +11,7 @@ internal partial class NativeMethods {
     [SuppressUnmanagedCodeSecurity]
     [DllImport("msvcrt", CallingConvention  = CallingConvention.Cdecl, EntryPoint = "free", SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern unsafe void delete(void* p0);
+    public static extern unsafe void delete(void* memory);
 
     [DllImport("kernel32", CallingConvention  = CallingConvention.StdCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -21,7 +21,7 @@ internal partial class NativeMethods {
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int ePassportAPIRemoveRevocationList(RevocationListHandle* p0);
+    public static extern unsafe int ePassportAPIRemoveRevocationList(RevocationListHandle* revocationList);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -36,7 +36,7 @@ internal partial class NativeMethods {
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int ePassportAPIAddRevocationList(EPassportAPIDataBuffer* p0, RevocationListHandle** p1);
+    public static extern unsafe int ePassportAPIAddRevocationList(EPassportAPIDataBuffer* revocationList, RevocationListHandle** reference);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -51,7 +51,7 @@ internal partial class NativeMethods {
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern unsafe int ePassportAPIRemoveCertificate(CertificateHandle* p0);
+    public static extern unsafe int ePassportAPIRemoveCertificate(CertificateHandle* certificate);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
@@ -66,7 +66,7 @@ internal partial class NativeMethods {
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int ePassportAPIAddX509Certificate(EPassportAPIDataBuffer* p0, CertificateHandle** p1);
+    public static extern unsafe int ePassportAPIAddX509Certificate(EPassportAPIDataBuffer* certificate, CertificateHandle** reference);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
@@ -81,7 +81,7 @@ internal partial class NativeMethods {
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern unsafe int ePassportAPIAddCVCertificate(EPassportAPIDataBuffer* p0, CertificateHandle** p1);
+    public static extern unsafe int ePassportAPIAddCVCertificate(EPassportAPIDataBuffer* certificate, CertificateHandle** reference);
 
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
@@ -176,12 +176,12 @@ internal partial class NativeMethods {
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern unsafe int ePassportAPIUnregisterCustomReader(sbyte* p0);
+    public static extern unsafe int ePassportAPIUnregisterCustomReader(sbyte* name);
 
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int ePassportAPIRegisterCustomReader(sbyte* p0, EPassportAPICustomReaderInterface* p1);
+    public static extern unsafe int ePassportAPIRegisterCustomReader(sbyte* name, EPassportAPICustomReaderInterface* reader);
 
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -196,7 +196,7 @@ internal partial class NativeMethods {
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern unsafe int ePassportAPIInitPassiveAuthenticationTCCInterface(EPassportAPIWebserviceConfiguration* p0);
+    public static extern unsafe int ePassportAPIInitPassiveAuthenticationTCCInterface(EPassportAPIWebserviceConfiguration* configuration);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
@@ -211,12 +211,12 @@ internal partial class NativeMethods {
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern unsafe int ePassportAPIInitTerminalAuthenticationTCCInterface(EPassportAPIWebserviceConfiguration* p0);
+    public static extern unsafe int ePassportAPIInitTerminalAuthenticationTCCInterface(EPassportAPIWebserviceConfiguration* configuration);
 
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int ePassportAPIInitTerminalAuthenticationCallbackInterfaceEx(EPassportAPITerminalAuthenticationInterface* p0, uint p1);
+    public static extern unsafe int ePassportAPIInitTerminalAuthenticationCallbackInterfaceEx(EPassportAPITerminalAuthenticationInterface* callbackInterface, uint flags);
 
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -226,22 +226,22 @@ internal partial class NativeMethods {
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int ePassportAPIFrameworkInit(uint p0, IntPtr p1, void* p2);
+    public static extern unsafe int ePassportAPIFrameworkInit(uint flags, IntPtr logFunction, void* logArgument);
 
     [DllImport("kernel32", CallingConvention  = CallingConvention.StdCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int MultiByteToWideChar(uint p0, uint p1, sbyte* p2, int p3, char* p4, int p5);
+    public static extern unsafe int MultiByteToWideChar(uint codePage, uint flags, sbyte* multiByteString, int byteCount, char* wideString, int charCount);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("msvcrt", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern unsafe uint strlen(sbyte* p0);
+    public static extern unsafe uint strlen(sbyte* str);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern unsafe int ePassportAPIFreePassport(PassportHandle* p0, EPassportAPIDisconnectMode p1);
+    public static extern unsafe int ePassportAPIFreePassport(PassportHandle* passport, EPassportAPIDisconnectMode mode);
 
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -271,7 +271,7 @@ internal partial class NativeMethods {
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
-    public static extern unsafe int ePassportAPIGetDatagroups(PassportHandle* p0, EPassportAPIFileType p1, uint* p2);
+    public static extern unsafe int ePassportAPIGetDatagroups(PassportHandle* passport, EPassportAPIFileType fileType, uint* mask);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -281,17 +281,17 @@ internal partial class NativeMethods {
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern unsafe int ePassportAPIPerformTerminalAuthentication2(PassportHandle* p0, uint p1);
+    public static extern unsafe int ePassportAPIPerformTerminalAuthentication2(PassportHandle* passport, uint flags);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern unsafe int ePassportAPIPerformChipAuthentication(PassportHandle* p0);
+    public static extern unsafe int ePassportAPIPerformChipAuthentication(PassportHandle* passport);
 
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int ePassportAPIPerformActiveAuthentication(PassportHandle* p0);
+    public static extern unsafe int ePassportAPIPerformActiveAuthentication(PassportHandle* passport);
 
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
@@ -316,12 +316,12 @@ internal partial class NativeMethods {
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("ePassportAPI", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
-    public static extern unsafe int ePassportAPIInitPassport(sbyte* p0, EPassportAPIReaderOptions* p1, PassportHandle** p2);
+    public static extern unsafe int ePassportAPIInitPassport(sbyte* reader, EPassportAPIReaderOptions* options, PassportHandle** passport);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("msvcrt", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* malloc(uint p0);
+    public static extern unsafe void* malloc(uint size);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -331,12 +331,12 @@ internal partial class NativeMethods {
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("msvcrt", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int _gmtime64_s(tm* p0, long* p1);
+    public static extern unsafe int _gmtime64_s(tm* _Tm, long* _Time);
 
     [DllImport("msvcrt", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void free(void* p0);
+    public static extern unsafe void free(void* memory);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("msvcrt", CallingConvention  = CallingConvention.Cdecl, SetLastError = true)]
