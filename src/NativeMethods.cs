@@ -478,7 +478,7 @@ internal partial class NativeMethods {
     internal static unsafe int ReleaseCustomReaderResponse(CustomReaderHandler* handler, EPassportAPIDataBuffer* data)
     {
         int result;
-        FreeStringBuffer((StringBuffer*)((nint)handler + 12));
+        FreeStringBuffer(&handler->Reply);
         result = 0;
         return result;
     }
@@ -534,7 +534,7 @@ internal partial class NativeMethods {
         uint size = 0;
         // MultiByteToWideChar takes an int length, so counts above INT_MAX are rejected rather
         // than wrapped into negative values.
-        if (_count > 2147483647u)
+        if (_count > int.MaxValue)
         {
             throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
         }
@@ -558,7 +558,7 @@ internal partial class NativeMethods {
     /// </summary>
     internal static unsafe void ConvertMultiByteToWide(char* _dest, uint _size, sbyte* _src, uint _count)
     {
-        if (_size > 2147483647u || _count > 2147483647u)
+        if (_size > int.MaxValue || _count > int.MaxValue)
         {
             throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
         }
@@ -1055,14 +1055,13 @@ internal partial class NativeMethods {
     }
 
     /// <summary>
-    /// The managed value 0 maps to native 0, and only OpenSSL and WindowsINetAPI have explicit
-    /// values. Anything else throws.
+    /// None maps to native 0, OpenSSL to 1 and WindowsINetAPI to 2. Anything else throws.
     /// </summary>
     internal static EPassportAPISSLImplementation ConvertToNativeSSLImplementation(SSLImplementation impl)
     {
         EPassportAPISSLImplementation result;
         SSLImplementation value = impl;
-        if ((int)value == 0)
+        if (value == SSLImplementation.None)
         {
             result = (EPassportAPISSLImplementation)0;
         }
@@ -1337,13 +1336,13 @@ internal partial class NativeMethods {
     }
 
     /// <summary>
-    /// Managed 0 maps to native 0, then Shared maps to 1 and Direct to 2. Anything else throws.
+    /// Exclusive maps to native 0, Shared to 1 and Direct to 2. Anything else throws.
     /// </summary>
     internal static EPassportAPIReaderShareMode ConvertToReaderShareMode(PassportReaderShareMode mode)
     {
         EPassportAPIReaderShareMode result;
         PassportReaderShareMode value = mode;
-        if ((int)value == 0)
+        if (value == PassportReaderShareMode.Exclusive)
         {
             result = (EPassportAPIReaderShareMode)0;
         }
@@ -1377,9 +1376,8 @@ internal partial class NativeMethods {
         }
         else
         {
-            bytes = new byte[*(int*)source];
-            nint data = *(nint*)((nint)source + 4);
-            Marshal.Copy(data, bytes, 0, *(int*)source);
+            bytes = new byte[source->Length];
+            Marshal.Copy((IntPtr)source->Data, bytes, 0, (int)source->Length);
             result = bytes;
         }
         return result;
