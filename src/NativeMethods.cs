@@ -396,7 +396,6 @@ internal partial class NativeMethods {
     {
         int result;
         CustomReaderInterface readerInterface;
-        EPassportAPIException error = null;
         try
         {
             // The handler begins with the GCHandle slot written by SetCustomReaderInterface, which
@@ -407,8 +406,7 @@ internal partial class NativeMethods {
         }
         catch (EPassportAPIException ex)
         {
-            error = ex;
-            result = ConvertFromErrorCode(error.Error);
+            result = ConvertFromErrorCode(ex.Error);
         }
         catch (Exception)
         {
@@ -425,7 +423,6 @@ internal partial class NativeMethods {
     {
         int result;
         CustomReaderInterface readerInterface;
-        EPassportAPIException error = null;
         try
         {
             readerInterface = GetCustomReaderInterface((CustomReaderInterfaceHolder*)handler);
@@ -434,8 +431,7 @@ internal partial class NativeMethods {
         }
         catch (EPassportAPIException ex)
         {
-            error = ex;
-            result = ConvertFromErrorCode(error.Error);
+            result = ConvertFromErrorCode(ex.Error);
         }
         catch (Exception)
         {
@@ -452,7 +448,6 @@ internal partial class NativeMethods {
     {
         int result;
         CustomReaderInterface readerInterface;
-        EPassportAPIException error = null;
         try
         {
             readerInterface = GetCustomReaderInterface((CustomReaderInterfaceHolder*)handler);
@@ -461,8 +456,7 @@ internal partial class NativeMethods {
         }
         catch (EPassportAPIException ex)
         {
-            error = ex;
-            result = ConvertFromErrorCode(error.Error);
+            result = ConvertFromErrorCode(ex.Error);
         }
         catch (Exception)
         {
@@ -547,8 +541,7 @@ internal partial class NativeMethods {
         }
         // One extra char is reserved for the zero terminator that ConvertMultiByteToWide appends.
         size = size + 1u;
-        uint result = size;
-        return result;
+        return size;
     }
 
     /// <summary>
@@ -569,7 +562,7 @@ internal partial class NativeMethods {
         {
             throw new ArgumentException("Conversion from MultiByte to WideChar failed.  Please check the content of the string and/or locale settings.");
         }
-        *(short*)((nint)_dest + (int)(written * 2)) = 0;
+        _dest[written] = '\0';
     }
 
     /// <summary>
@@ -592,10 +585,7 @@ internal partial class NativeMethods {
 
     internal static unsafe string MarshalNativeString(sbyte** _from_object)
     {
-        string result;
-        string text = ReadNativeString(_from_object);
-        result = text;
-        return result;
+        return ReadNativeString(_from_object);
     }
 
     /// <summary>
@@ -609,9 +599,9 @@ internal partial class NativeMethods {
         DestroyLoggingHandler(handler);
         if ((flags & 1u) != 0u)
         {
-            delete((void*)handler);
+            delete(handler);
         }
-        result = (void*)handler;
+        result = handler;
         return result;
     }
 
@@ -624,9 +614,9 @@ internal partial class NativeMethods {
         DestroyCustomReaderHandler(handler);
         if ((flags & 1u) != 0u)
         {
-            delete((void*)handler);
+            delete(handler);
         }
-        result = (void*)handler;
+        result = handler;
         return result;
     }
 
@@ -639,9 +629,9 @@ internal partial class NativeMethods {
         DestroyCustomReaderList(list);
         if ((flags & 1u) != 0u)
         {
-            delete((void*)list);
+            delete(list);
         }
-        result = (void*)list;
+        result = list;
         return result;
     }
 
@@ -654,9 +644,9 @@ internal partial class NativeMethods {
         DestroyTerminalAuthenticationHandler(handler);
         if ((flags & 1u) != 0u)
         {
-            delete((void*)handler);
+            delete(handler);
         }
-        result = (void*)handler;
+        result = handler;
         return result;
     }
 
@@ -722,10 +712,9 @@ internal partial class NativeMethods {
     internal static unsafe void ResetLoggingHandlerPointer(LoggingHandlerPointer* owner)
     {
         LoggingHandler* handler = (LoggingHandler*)*(nint*)owner;
-        void* deleted;
         if (handler != null)
         {
-            deleted = DeleteLoggingHandler(handler, 1u);
+            DeleteLoggingHandler(handler, 1u);
         }
     }
 
@@ -767,10 +756,9 @@ internal partial class NativeMethods {
     internal static unsafe void ResetCustomReaderPointer(CustomReaderHandlerPointer* owner)
     {
         CustomReaderHandler* handler = (CustomReaderHandler*)*(nint*)owner;
-        void* deleted;
         if (handler != null)
         {
-            deleted = DeleteCustomReaderHandler(handler, 1u);
+            DeleteCustomReaderHandler(handler, 1u);
         }
     }
 
@@ -823,11 +811,10 @@ internal partial class NativeMethods {
     /// SOD and COM have separate native values when the idl flag is set: 8 and 7 with the flag, 1
     /// and 2 without. The remaining types ignore the flag. Values outside the enum throw.
     /// </summary>
-    internal static EPassportAPIFileType ConvertToNativeFileType(FileType type, [MarshalAs(UnmanagedType.U1)] bool idl)
+    internal static EPassportAPIFileType ConvertToNativeFileType(FileType type, bool idl)
     {
         EPassportAPIFileType result;
-        FileType value = type;
-        switch (value)
+        switch (type)
         {
         case FileType.Unknwon:
             result = (EPassportAPIFileType)0;
@@ -884,9 +871,7 @@ internal partial class NativeMethods {
     internal static AccessProtocol ConvertToAccessProtocol(EPassportAPIAccessProtocol protocol)
     {
         AccessProtocol result;
-        EPassportAPIAccessProtocol value = protocol;
-
-        switch (value)
+        switch (protocol)
         {
         case (EPassportAPIAccessProtocol)0:
             result = AccessProtocol.Plain;
@@ -913,8 +898,7 @@ internal partial class NativeMethods {
     internal static EACVersion ConvertToEACVersion(int eacversion)
     {
         EACVersion result;
-        int value = eacversion;
-        switch (value)
+        switch (eacversion)
         {
         case 1:
             result = EACVersion.EAC1_11;
@@ -935,16 +919,15 @@ internal partial class NativeMethods {
     internal static CheckResult ConvertToCheckResult(EPassportAPICheckResult result)
     {
         CheckResult converted;
-        EPassportAPICheckResult value = result;
-        if ((int)value == 0)
+        if ((int)result == 0)
         {
             converted = CheckResult.Valid;
         }
-        else if (value == EPassportAPICheckResult.Invalid)
+        else if (result == EPassportAPICheckResult.Invalid)
         {
             converted = CheckResult.Invalid;
         }
-        else if (value == EPassportAPICheckResult.NotChecked)
+        else if (result == EPassportAPICheckResult.NotChecked)
         {
             converted = CheckResult.NotChecked;
         }
@@ -961,8 +944,7 @@ internal partial class NativeMethods {
     internal static CertificateValidity ConvertToCertificateValidity(EPassportAPICertificateValidity validity)
     {
         CertificateValidity result;
-        EPassportAPICertificateValidity value = validity;
-        switch (value)
+        switch (validity)
         {
         case (EPassportAPICertificateValidity)0:
             result = CertificateValidity.Valid;
@@ -988,8 +970,7 @@ internal partial class NativeMethods {
     internal static ImageFormat ConvertToImageFormat(EPassportAPIImageFormat format)
     {
         ImageFormat result;
-        EPassportAPIImageFormat value = format;
-        switch (value)
+        switch (format)
         {
         case (EPassportAPIImageFormat)0:
             result = ImageFormat.Unknown;
@@ -1024,8 +1005,7 @@ internal partial class NativeMethods {
     internal static EPassportAPIImageFormat ConvertToNativeImageFormat(ImageFormat format)
     {
         EPassportAPIImageFormat result;
-        ImageFormat value = format;
-        switch (value)
+        switch (format)
         {
         case ImageFormat.Bmp:
             result = (EPassportAPIImageFormat)1;
@@ -1060,16 +1040,15 @@ internal partial class NativeMethods {
     internal static EPassportAPISSLImplementation ConvertToNativeSSLImplementation(SSLImplementation impl)
     {
         EPassportAPISSLImplementation result;
-        SSLImplementation value = impl;
-        if (value == SSLImplementation.None)
+        if (impl == SSLImplementation.None)
         {
             result = (EPassportAPISSLImplementation)0;
         }
-        else if (value == SSLImplementation.OpenSSL)
+        else if (impl == SSLImplementation.OpenSSL)
         {
             result = (EPassportAPISSLImplementation)1;
         }
-        else if (value == SSLImplementation.WindowsINetAPI)
+        else if (impl == SSLImplementation.WindowsINetAPI)
         {
             result = (EPassportAPISSLImplementation)2;
         }
@@ -1086,8 +1065,7 @@ internal partial class NativeMethods {
     internal static CertificateHolderRole ConvertToCertificateHolderRole(EPassportAPICertificateHolderRole role)
     {
         CertificateHolderRole result;
-        EPassportAPICertificateHolderRole value = role;
-        switch (value)
+        switch (role)
         {
         case (EPassportAPICertificateHolderRole)0:
             result = CertificateHolderRole.Terminal;
@@ -1114,8 +1092,7 @@ internal partial class NativeMethods {
     internal static TerminalType ConvertToTerminalType(EPassportAPITerminalType type)
     {
         TerminalType result;
-        EPassportAPITerminalType value = type;
-        switch (value)
+        switch (type)
         {
         case (EPassportAPITerminalType)0:
             result = TerminalType.InspectionSystem;
@@ -1140,8 +1117,7 @@ internal partial class NativeMethods {
     internal static ErrorCode ConvertToErrorCode(int error)
     {
         ErrorCode result;
-        int value = error;
-        switch (value)
+        switch (error)
         {
         case 0:
             result = ErrorCode.Ok;
@@ -1241,8 +1217,7 @@ internal partial class NativeMethods {
     internal static int ConvertFromErrorCode(ErrorCode error)
     {
         int result;
-        ErrorCode value = error;
-        switch (value)
+        switch (error)
         {
         case ErrorCode.Ok:
             result = 0;
@@ -1341,16 +1316,15 @@ internal partial class NativeMethods {
     internal static EPassportAPIReaderShareMode ConvertToReaderShareMode(PassportReaderShareMode mode)
     {
         EPassportAPIReaderShareMode result;
-        PassportReaderShareMode value = mode;
-        if (value == PassportReaderShareMode.Exclusive)
+        if (mode == PassportReaderShareMode.Exclusive)
         {
             result = (EPassportAPIReaderShareMode)0;
         }
-        else if (value == PassportReaderShareMode.Shared)
+        else if (mode == PassportReaderShareMode.Shared)
         {
             result = (EPassportAPIReaderShareMode)1;
         }
-        else if (value == PassportReaderShareMode.Direct)
+        else if (mode == PassportReaderShareMode.Direct)
         {
             result = (EPassportAPIReaderShareMode)2;
         }
@@ -1389,7 +1363,7 @@ internal partial class NativeMethods {
     /// </summary>
     internal static unsafe void FreeDataBuffer(EPassportAPIDataBuffer* buf)
     {
-        free((void*)buf);
+        free(buf);
     }
 
     /// <summary>
@@ -1410,8 +1384,7 @@ internal partial class NativeMethods {
     /// </summary>
     internal static unsafe void InvokeLoggingCallback(void* arg, sbyte* message)
     {
-        LoggingCallback callback = null;
-        callback = GetLoggingCallback((LoggingCallbackHolder*)arg);
+        LoggingCallback callback = GetLoggingCallback((LoggingCallbackHolder*)arg);
         callback.Invoke(new string(message));
     }
 
@@ -1559,7 +1532,6 @@ internal partial class NativeMethods {
     {
         int result;
         CustomReaderInterface readerInterface;
-        EPassportAPIException error = null;
         try
         {
             readerInterface = GetCustomReaderInterface((CustomReaderInterfaceHolder*)handler);
@@ -1573,8 +1545,7 @@ internal partial class NativeMethods {
         }
         catch (EPassportAPIException ex)
         {
-            error = ex;
-            result = ConvertFromErrorCode(error.Error);
+            result = ConvertFromErrorCode(ex.Error);
         }
         catch (Exception)
         {
@@ -1588,7 +1559,7 @@ internal partial class NativeMethods {
     /// </summary>
     internal static unsafe void FreeStringBuffer(StringBuffer* buffer)
     {
-        free((void*)buffer->Data);
+        free(buffer->Data);
         buffer->Data = null;
         buffer->Length = 0u;
     }
@@ -1678,7 +1649,7 @@ internal partial class NativeMethods {
         {
             FreeDataBuffer(array->Items[i]);
         }
-        free((void*)array);
+        free(array);
     }
 
     /// <summary>
@@ -1690,7 +1661,6 @@ internal partial class NativeMethods {
     {
         int result;
         TerminalAuthenticationCallback callback;
-        EPassportAPIException error = null;
         try
         {
             callback = GetTerminalAuthenticationCallback((TerminalAuthenticationCallbackHolder*)userptr);
@@ -1713,8 +1683,7 @@ internal partial class NativeMethods {
         }
         catch (EPassportAPIException ex)
         {
-            error = ex;
-            result = ConvertFromErrorCode(error.Error);
+            result = ConvertFromErrorCode(ex.Error);
         }
         catch (Exception)
         {
@@ -1731,7 +1700,6 @@ internal partial class NativeMethods {
     {
         int result;
         TerminalAuthenticationCallback callback;
-        EPassportAPIException error = null;
         try
         {
             callback = GetTerminalAuthenticationCallback((TerminalAuthenticationCallbackHolder*)userptr);
@@ -1740,8 +1708,7 @@ internal partial class NativeMethods {
         }
         catch (EPassportAPIException ex)
         {
-            error = ex;
-            result = ConvertFromErrorCode(error.Error);
+            result = ConvertFromErrorCode(ex.Error);
         }
         catch (Exception)
         {

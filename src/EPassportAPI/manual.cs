@@ -358,7 +358,7 @@ namespace EPassportAPI
 
         public ErrorCode Error
         {
-            get   // property
+            get
             {
                 return code;
             }
@@ -671,7 +671,7 @@ namespace EPassportAPI
         /// Both branches only release the native handle; no managed objects are touched, so the
         /// same call is allowed from the finalizer.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
@@ -869,7 +869,7 @@ namespace EPassportAPI
         /// Like Passport, both paths do the same release, so it is safe to reach from the
         /// finalizer; this depends on ReleaseResources touching no other managed object.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
